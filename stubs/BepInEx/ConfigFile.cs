@@ -49,7 +49,7 @@ namespace BepInEx.Configuration
             ConfigEntryBase existing;
             if (m_entries.TryGetValue(definition, out existing)) return (ConfigEntry<T>)existing;
 
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             string raw;
             if (OrphanedEntries.TryGetValue(definition, out raw))
             {
@@ -96,16 +96,14 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, object defaultValue, ConfigDescription description)
         {
             ConfigFile = file;
-            Definition = definition;
             DefaultValue = defaultValue;
             Description = description;
         }
 
         public ConfigFile ConfigFile { get; private set; }
-        public ConfigDefinition Definition { get; private set; }
         public object DefaultValue { get; private set; }
         public ConfigDescription Description { get; private set; }
         public abstract object BoxedValue { get; }
@@ -120,8 +118,8 @@ namespace BepInEx.Configuration
     {
         private T m_value;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, defaultValue, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+            : base(file, defaultValue, description)
         {
             SetSilently(defaultValue);
         }
