@@ -169,14 +169,11 @@ namespace NeverTooLoud
             // The effective reverb boost is logged with the same clamp that PushParams applies, so
             // the log matches the gain actually used.
             float total = Mathf.Clamp(TailBoostDb.Value + ReverbBoostDb.Value, -12f, 30f);
-            if (Verbose)
-            {
-                Log.LogInfo(string.Format(
-                    "[Config] {0}: Enabled={1} GunShotBoost={2:F1}dB TailBoost={3:F1}dB ExtraReverbBoost={4:F1}dB EffectiveReverbBoost={5:F1}dB Limiter={6} EnvironmentResponse={7} TailLength={8:F1}x SampleRate={9}",
-                    why, Enabled.Value, GunShotBoostDb.Value, TailBoostDb.Value, ReverbBoostDb.Value, total,
-                    LimiterEnabled.Value, EnvironmentResponseEnabled.Value, TailLength.Value,
-                    ChainParams.SampleRate));
-            }
+            Log.LogInfo(string.Format(
+                "[Config] {0}: Enabled={1} GunShotBoost={2:F1}dB TailBoost={3:F1}dB ExtraReverbBoost={4:F1}dB EffectiveReverbBoost={5:F1}dB Limiter={6} EnvironmentResponse={7} TailLength={8:F1}x SampleRate={9}",
+                why, Enabled.Value, GunShotBoostDb.Value, TailBoostDb.Value, ReverbBoostDb.Value, total,
+                LimiterEnabled.Value, EnvironmentResponseEnabled.Value, TailLength.Value,
+                ChainParams.SampleRate));
         }
 
         private void Update()

@@ -140,7 +140,7 @@ namespace NeverTooLoud
             // their kind.
             if (src.gameObject.GetComponent<SourceBoost>() != null) return;
             Tagger.TagSource(src, SourceBoost.KindShot);
-            if (Plugin.Verbose && LoggedClips.Add(clip.name) && Plugin.Verbose) Plugin.Log.LogInfo(
+            if (Plugin.Verbose && LoggedClips.Add(clip.name)) Plugin.Log.LogInfo(
                 $"[Tag/OneShot] {src.gameObject.name} clip={clip.name} kind=shot (non-pooled shot, e.g. Audio Balancing)");
         }
 
