@@ -155,8 +155,7 @@ namespace NeverTooLoud
             ChainParams.Limiter = LimiterEnabled.Value;
             // Metering follows both the debug log and the overlay. The overlay toggle does not
             // call PushParams, so Update recomputes this every frame.
-            bool want = Verbose || MeterOverlay.Visible;
-            ChainParams.Metering = want;
+            ChainParams.Metering = Verbose || MeterOverlay.Visible;
             EnvironmentResponse.Refresh();
         }
 
@@ -196,8 +195,7 @@ namespace NeverTooLoud
                 EnsureMeter();
             }
 
-            bool want = Verbose || MeterOverlay.Visible;
-            ChainParams.Metering = want;
+            ChainParams.Metering = Verbose || MeterOverlay.Visible;
             if (ChainParams.Metering)
             {
                 ChainMonitor.Tick();
