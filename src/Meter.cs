@@ -77,7 +77,7 @@ namespace NeverTooLoud
                 if (now - s_burstLast > BurstGapSeconds)
                 {
                     s_burst = false;
-                    float inDb = (s_burstMaxIn > 1e-6f ? 20f * Mathf.Log10(s_burstMaxIn) : -120f);
+                    float inDb = LinToDb(s_burstMaxIn);
                     if (Plugin.Verbose) Plugin.Log.LogInfo(
                         $"[Mix] {s_burstSamples} input samples over full scale in {(s_burstLast - s_burstStart) * 1000f:F0} ms, input peak {inDb:F1} dBFS; peak limiter={ChainParams.Limiter}, no recovery ducking.");
                 }
